@@ -12,7 +12,11 @@ public class SPCommTests : IDisposable
     readonly SerialPort device = new SerialPort("COM4") { ReadTimeout = 5000 };
     readonly SPComm comm = new SPComm();
 
-    public SPCommTests() { device.Open(); }
+    public SPCommTests()
+    {
+        device.Open();
+        device.DiscardInBuffer();
+    }
 
     public void Dispose()
     {
