@@ -68,7 +68,9 @@ namespace Bluetooth
             byte[] d;
             // Only the bytes already counted by BytesToRead are read, so this call takes what is
             // waiting and returns without blocking for more.
+            // With nothing waiting no Read is made: Mono's Read of 0 bytes waits for input.
             int numReceiveBytes = serialPort1.BytesToRead;
+            if (numReceiveBytes == 0) return;
             d = new byte[numReceiveBytes];
             serialPort1.Read(d, 0, numReceiveBytes);
             for (int i = 0; i < numReceiveBytes; i++)

@@ -1,7 +1,7 @@
 using System;
 using System.IO.Ports;
-using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Bluetooth;
 using Xunit;
 
@@ -95,6 +95,8 @@ public class SPCommTests : IDisposable
     public void ReceivesBytesInOrderThenMinusOne()
     {
         comm.SetupSerialPort("COM3", true);
+        // With nothing waiting, add() takes nothing in and returns at once.
+        Assert.True(Task.Run(() => comm.add()).Wait(2000));
         Assert.Equal(-1, comm.Get());
         device.Write("ok\n");
         Receive(3);
