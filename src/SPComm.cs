@@ -164,7 +164,7 @@ namespace Bluetooth
                     Status = "Closed";
                 }
             }
-            catch { MessageBox.Show( "设置串口参数错误" ); ;}
+            catch { bOnOff = false; Status = "Closed"; MessageBox.Show( "设置串口参数错误" ); ;}
             
             // These fields are read back from the port even when Open failed, so they show the
             // port's current settings.

@@ -2,6 +2,7 @@ using System;
 using System.IO.Ports;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Bluetooth;
 using Xunit;
 
@@ -50,6 +51,15 @@ public class SPCommTests : IDisposable
             new[] { comm.Status, comm.PortName, comm.BaudRate, comm.DataBits, comm.Parity, comm.StopBits });
         Assert.True(comm.bOnOff);
         comm.SetupSerialPort("COM3", false);
+        Assert.Equal("Closed", comm.Status);
+        Assert.False(comm.bOnOff);
+        // A failed open shows the class's error dialog; the timer closes it as a user would.
+        comm.SetupSerialPort("COM3", true);
+        using (var click = new System.Windows.Forms.Timer { Interval = 100, Enabled = true })
+        {
+            click.Tick += (s, e) => { if (Application.OpenForms.Count > 0) Application.OpenForms[0].Close(); };
+            comm.SetupSerialPort("COM9", true);
+        }
         Assert.Equal("Closed", comm.Status);
         Assert.False(comm.bOnOff);
     }
