@@ -189,8 +189,9 @@ namespace Bluetooth
             DataBits = datadits.ToString();
             Parity = parity;
             StopBits = stopbits;
-            // Status stays "Closed" if a parity or stop-bit check or Open fails below.
+            // Status and bOnOff stay closed if a parity or stop-bit check or Open fails below.
             Status = "Closed";
+            bOnOff = false;
             serialPort1.PortName = portname;
             serialPort1.BaudRate = baudrate;
             serialPort1.DataBits = datadits;

@@ -78,8 +78,10 @@ public class SPCommTests : IDisposable
     [InlineData("COM9", "ODD", "1", "无法设置串口COM9")]
     public void SetupNamesWhatFailedAndStaysClosed(string port, string parity, string stopbits, string message)
     {
+        comm.SetupSerialPort("COM3", true);
         Assert.Equal(message, comm.SetupSerialPort(port, 9600, 8, parity, stopbits));
         Assert.Equal("Closed", comm.Status);
+        Assert.False(comm.bOnOff);
     }
 
     [Fact]
