@@ -67,16 +67,17 @@ namespace Bluetooth
         {
             byte[] d;
             // Only the bytes already counted by BytesToRead are read, so this call takes what is
-            // waiting and returns without blocking for more.
-            // With nothing waiting no Read is made: Mono's Read of 0 bytes waits for input.
-            int numReceiveBytes = serialPort1.BytesToRead;
+            // waiting and returns without blocking for more. No more is read than the ring has room
+            // for, so unread bytes are never overwritten; the rest waits in the port for a later call.
+            // With nothing to read no Read is made: Mono's Read of 0 bytes waits for input.
+            int numReceiveBytes = Math.Min(serialPort1.BytesToRead, (rcv_outpointer - rcv_inpointer + 4095) % 4096);
             if (numReceiveBytes == 0) return;
             d = new byte[numReceiveBytes];
             serialPort1.Read(d, 0, numReceiveBytes);
             for (int i = 0; i < numReceiveBytes; i++)
             {
-                // The buffer is a ring of 4096 bytes. The write pointer wraps to 0 after index
-                // 4095, so it always stays inside the array.
+                // The buffer is a ring of 4096 bytes, of which 4095 hold data at most. The write
+                // pointer wraps to 0 after index 4095, so it always stays inside the array.
                 rcvbuffer[rcv_inpointer] = d[i];
                 rcv_inpointer++;
                 if (rcv_inpointer >= 4096) rcv_inpointer = 0;

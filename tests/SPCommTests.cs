@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO.Ports;
 using System.Threading;
 using System.Threading.Tasks;
@@ -126,5 +127,23 @@ public class SPCommTests : IDisposable
         device.Write(new byte[] { 1, 2, 3, 4 }, 0, 4);
         Receive(4);
         Assert.Equal(new[] { 1, 2, 3, 4, -1 }, new[] { comm.Get(), comm.Get(), comm.Get(), comm.Get(), comm.Get() });
+    }
+
+    [Fact]
+    public void RingKeepsWhatArrivesWhileItIsFullForTheNextAdd()
+    {
+        comm.SetupSerialPort("COM3", true);
+        var sent = new byte[5000];
+        for (int i = 0; i < sent.Length; i++) sent[i] = (byte)(i % 251);
+        device.Write(sent, 0, sent.Length);
+        var got = new List<byte>();
+        foreach (int count in new[] { 4095, 905 })
+        {
+            Receive(count);
+            // add() goes on while the ring is full: what it has no room for waits for a later call.
+            for (int i = 0; i < 20; i++) { comm.add(); Thread.Sleep(10); }
+            for (int b = comm.Get(); b != -1; b = comm.Get()) got.Add((byte)b);
+        }
+        Assert.Equal(sent, got);
     }
 }
