@@ -73,7 +73,7 @@ namespace Bluetooth
             int numReceiveBytes = Math.Min(serialPort1.BytesToRead, (rcv_outpointer - rcv_inpointer + 4095) % 4096);
             if (numReceiveBytes == 0) return;
             d = new byte[numReceiveBytes];
-            serialPort1.Read(d, 0, numReceiveBytes);
+            numReceiveBytes = serialPort1.Read(d, 0, numReceiveBytes);
             for (int i = 0; i < numReceiveBytes; i++)
             {
                 // The buffer is a ring of 4096 bytes, of which 4095 hold data at most. The write
