@@ -28,7 +28,7 @@ namespace Bluetooth
             // is data waiting in the port's buffer
             this.serialPort1.DataReceived +=
                 new SerialDataReceivedEventHandler(serialPort1_DataReceived);
-            AvailableSerialPort = new string[16];
+            AvailableSerialPort = new string[32];
             SPComm_Init();
 
         }
