@@ -182,12 +182,12 @@ namespace Bluetooth
         /// Returns null on success, or a message naming the argument or port that failed. The
         /// fields above are stored before any check.
         /// </summary>
-        public string SetupSerialPort(string portname, int baudrate, int datadits, string parity, string stopbits)
+        public string SetupSerialPort(string portname, int baudrate, int databits, string parity, string stopbits)
         {
             if (serialPort1.IsOpen) serialPort1.Close();
             PortName = portname;
             BaudRate = baudrate.ToString();
-            DataBits = datadits.ToString();
+            DataBits = databits.ToString();
             Parity = parity;
             StopBits = stopbits;
             // Status and bOnOff stay closed if a parity or stop-bit check or Open fails below.
@@ -195,7 +195,7 @@ namespace Bluetooth
             bOnOff = false;
             serialPort1.PortName = portname;
             serialPort1.BaudRate = baudrate;
-            serialPort1.DataBits = datadits;
+            serialPort1.DataBits = databits;
             // Parity must be given in upper case, matching what the other overload writes into
             // Parity.
             switch (parity)
